@@ -1,0 +1,7 @@
+namespace FiscalPrinters
+{
+    public class FiscalPrinterStatus
+    {
+        public string? OperatorName { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+using FiscalPrinters;
+
+namespace FiscalWebServer
+{
+    public interface ISingleton
+    {
+        void LogE(string message);
+        string GetPortName();
+        string GetSerialNumber();
+        FiscalPrinter GetFiscalPrinter();
+    }
+}

@@ -1,0 +1,35 @@
+using System.Net.Sockets;
+
+namespace FiscalPrinters
+{
+    public static class NetworkTime
+    {
+        public static string Server { get; set; } = "pool.ntp.org";
+
+        // A plain SNTP query; null when the server does not answer.
+        public static DateTime? GetNetworkTime()
+        {
+            try
+            {
+                using (UdpClient client = new UdpClient())
+                {
+                    byte[] request = new byte[48];
+                    request[0] = 0x1B;
+                    client.Client.ReceiveTimeout = 3000;
+                    client.Connect(Server, 123);
+                    client.Send(request, request.Length);
+                    System.Net.IPEndPoint? remote = null;
+                    byte[] answer = client.Receive(ref remote);
+                    ulong seconds = ((ulong)answer[40] << 24) | ((ulong)answer[41] << 16) | ((ulong)answer[42] << 8) | answer[43];
+                    ulong fraction = ((ulong)answer[44] << 24) | ((ulong)answer[45] << 16) | ((ulong)answer[46] << 8) | answer[47];
+                    double milliseconds = seconds * 1000.0 + fraction * 1000.0 / 0x100000000L;
+                    return new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(milliseconds).ToLocalTime();
+                }
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace FiscalPrinters
+{
+    public enum State
+    {
+        Success, SuccessWithError, Error
+    }
+}
