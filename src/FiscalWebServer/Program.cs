@@ -13,20 +13,23 @@ object printerLock = new object();
 JsonSerializerOptions jsonOptions = new JsonSerializerOptions { Converters = { new JsonStringEnumConverter() } };
 
 // The printer has one queue and one shared response: one call at a time, answered before the next starts.
-IResult Run(Func<AutoResetEvent, object> call)
+// It blocks until the printer answers, and the answers come on the thread pool: it runs on a thread of its own.
+async Task<IResult> Run(Func<AutoResetEvent, object> call)
 {
-    string json;
-    lock (printerLock)
+    string json = await Task.Factory.StartNew(() =>
     {
-        using (AutoResetEvent _event = new AutoResetEvent(false))
+        lock (printerLock)
         {
-            json = JsonSerializer.Serialize(call(_event), jsonOptions);
+            using (AutoResetEvent _event = new AutoResetEvent(false))
+            {
+                return JsonSerializer.Serialize(call(_event), jsonOptions);
+            }
         }
-    }
+    }, TaskCreationOptions.LongRunning);
     return Results.Content(json, "application/json");
 }
 
-Run(_event => printer.Init(_event));
+Run(_event => printer.Init(_event)).Wait();
 
 app.MapPost("/api/receipt", (JsonElement body) => Run(_event => printer.FiscalReceipment(_event, body, singleton)));
 app.MapGet("/api/status", (string action, string oper, string id) =>
