@@ -150,6 +150,7 @@ while ((next = port.ReadByte()) >= 0)
         continue;
     byte[] f = frame.ToArray();
     int end = Array.IndexOf(f, (byte)0x05);
+    Thread.Sleep(20); // a printer takes some milliseconds to carry out a command and answer
     port.Write(Answer(f[2], f[3], encoding.GetString(f, 4, end - 4)));
     port.Flush();
 }
