@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Net.Sockets;
 
 namespace FiscalPrinters
@@ -20,8 +21,8 @@ namespace FiscalPrinters
                     client.Send(request, request.Length);
                     System.Net.IPEndPoint? remote = null;
                     byte[] answer = client.Receive(ref remote);
-                    ulong seconds = ((ulong)answer[40] << 24) | ((ulong)answer[41] << 16) | ((ulong)answer[42] << 8) | answer[43];
-                    ulong fraction = ((ulong)answer[44] << 24) | ((ulong)answer[45] << 16) | ((ulong)answer[46] << 8) | answer[47];
+                    uint seconds = BinaryPrimitives.ReadUInt32BigEndian(answer.AsSpan(40));
+                    uint fraction = BinaryPrimitives.ReadUInt32BigEndian(answer.AsSpan(44));
                     double milliseconds = seconds * 1000.0 + fraction * 1000.0 / 0x100000000L;
                     return new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(milliseconds).ToLocalTime();
                 }
