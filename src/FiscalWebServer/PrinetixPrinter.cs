@@ -388,6 +388,7 @@ namespace Prinetix
 
         public void OnFiscalPrinterStateTimeoutHandler(object sender)
         {
+            this.baseResponse.Response = "";
             this.baseResponse.ExecState = new CommandExecState();
             this.baseResponse.ExecState.Parse(0, 0, 0, 0, 0, 0);
             this.baseResponse.ExecState.setState(State.SuccessWithError);
@@ -600,6 +601,8 @@ namespace Prinetix
             {
                 _fiscalPrinterStatus.ExecState = response.ExecState.State;
                 string[] a = response.Response.Split(",");
+                if (a.Length < 7)
+                    return;
                 _fiscalPrinterStatus.Model = a[0];
                 _fiscalPrinterStatus.DeviceType = a[1];
                 string[] vers = a[2].Split(" ");
@@ -627,7 +630,8 @@ namespace Prinetix
                 DateTime? networkTime = NetworkTime.GetNetworkTime();
                 DateTime systemTime = DateTime.Now;
                 CultureInfo MyCultureInfo = new CultureInfo("bg-BG");
-                DateTime fiscalTime = DateTime.Parse(response.Response, MyCultureInfo, DateTimeStyles.NoCurrentDateDefault);
+                if (!DateTime.TryParse(response.Response, MyCultureInfo, DateTimeStyles.NoCurrentDateDefault, out DateTime fiscalTime))
+                    return;
                 DateTime d;
                 try
                 {
@@ -670,7 +674,8 @@ namespace Prinetix
                             var a = responseInner.Response.Split(",");
                             this.queue.Enqueue(new Command(CommandToByte(0x3E, ""), (BaseResponse responseInner1) =>
                             {
-                                DateTime a = DateTime.Parse(responseInner1.Response, MyCultureInfo, DateTimeStyles.NoCurrentDateDefault);
+                                if (!DateTime.TryParse(responseInner1.Response, MyCultureInfo, DateTimeStyles.NoCurrentDateDefault, out DateTime a))
+                                    return;
                                 _fiscalPrinterStatus.LocalFiscalTime = a.ToString(formatDateString);
 
                                 double timeFiscalNetwork1 = Math.Abs((d - a).TotalSeconds);
