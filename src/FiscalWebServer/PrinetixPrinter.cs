@@ -62,6 +62,7 @@ namespace Prinetix
 
 
         private BaseResponse baseResponse = new BaseResponse();
+        private MemoryStream received = new MemoryStream();
         private FiscalWebServer.ISingleton singleton;
 
         public PrinetixPrinter(SerialPort serialPort, FiscalWebServer.ISingleton singleton) :  base(serialPort, singleton)
@@ -397,7 +398,7 @@ namespace Prinetix
 
         public void ReceivedEvent(object sender, SerialDataReceivedEventArgs e)
         {
-            MemoryStream m = new MemoryStream();
+            MemoryStream m = this.received;
            
             SerialPort _SerialPort = (SerialPort)sender;
             while (_SerialPort.BytesToRead > 0)
@@ -415,6 +416,10 @@ namespace Prinetix
                         this._serialState = serialState.idle;
             }
             timer.Stop();
+            // The rest of the answer comes with a later event.
+            if (this._serialState == serialState.read_response)
+                return;
+            this.received = new MemoryStream();
             byte[] resp = m.ToArray();
             m.Close();
             m.Dispose();

@@ -151,6 +151,11 @@ while ((next = port.ReadByte()) >= 0)
     byte[] f = frame.ToArray();
     int end = Array.IndexOf(f, (byte)0x05);
     Thread.Sleep(20); // a printer takes some milliseconds to carry out a command and answer
-    port.Write(Answer(f[2], f[3], encoding.GetString(f, 4, end - 4)));
+    byte[] answer = Answer(f[2], f[3], encoding.GetString(f, 4, end - 4));
+    // A serial line can hand an answer over in parts.
+    port.Write(answer, 0, answer.Length / 2);
+    port.Flush();
+    Thread.Sleep(20);
+    port.Write(answer, answer.Length / 2, answer.Length - answer.Length / 2);
     port.Flush();
 }
