@@ -1,13 +1,16 @@
 #!/usr/bin/env bash
-# Runs COMMAND with the stand-in printer (stubs/PrinetixDevice, not a real Prinetix) as the only serial
-# port it can see, /dev/ttyUSB0, and chrony serving this machine's clock as the NTP server. Needs root.
+# Runs COMMAND with the stand-in printer (stubs/PrinetixDevice, not a real Prinetix) as the serial port
+# /dev/ttyUSB0, beside /dev/ttyUSB1, a listed port that cannot be opened, as the only ports it can see,
+# and chrony serving this machine's clock as the NTP server. Needs root.
 # Usage: stubs/with-printer.sh COMMAND...
 set -u
 if [ -z "${WITH_PRINTER_NAMESPACE:-}" ]; then
-    if [ -e /dev/ttyUSB0 ] && [ ! -L /dev/ttyUSB0 ]; then
-        echo "with-printer.sh: /dev/ttyUSB0 is a real device; unplug it to use the stand-in" >&2
-        exit 1
-    fi
+    for port in /dev/ttyUSB0 /dev/ttyUSB1; do
+        if [ -e $port ] && [ ! -L $port ]; then
+            echo "with-printer.sh: $port is a real device; unplug it to use the stand-in" >&2
+            exit 1
+        fi
+    done
     WITH_PRINTER_NAMESPACE=1 exec unshare -m --propagation private "$0" "$@"
 fi
 
@@ -19,14 +22,15 @@ cleanup()
 {
     kill "${pids[@]}" 2>/dev/null
     wait 2>/dev/null
-    rm -f /dev/ttyUSB0
+    rm -f /dev/ttyUSB0 /dev/ttyUSB1
     rm -rf "$tmp"
 }
 trap cleanup EXIT
 
-# Only the stand-in's port is listed by SerialPort.GetPortNames().
-mount -t tmpfs none /sys/class/tty && mkdir -p /sys/class/tty/ttyUSB0/device/tty || exit 1
+# Only these two ports are listed by SerialPort.GetPortNames(); ttyUSB1 is no tty and cannot be opened.
+mount -t tmpfs none /sys/class/tty && mkdir -p /sys/class/tty/ttyUSB{0,1}/device/tty || exit 1
 rm -f /dev/ttyUSB0
+ln -sfn /dev/null /dev/ttyUSB1
 socat pty,raw,echo=0,link=/dev/ttyUSB0 pty,raw,echo=0,link="$tmp/device" & pids+=($!)
 
 printf 'local stratum 8\nallow 127.0.0.1\nbindaddress 127.0.0.1\ncmdport 0\npidfile %s\n' "$tmp/chronyd.pid" > "$tmp/chrony.conf"

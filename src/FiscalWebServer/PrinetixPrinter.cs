@@ -206,7 +206,14 @@ namespace Prinetix
         private void ExecuteQueueLookup(AutoResetEvent GlobalEvent)
         {
 
-            this._serialPort.Open();
+            try
+            {
+                this._serialPort.Open();
+            }
+            catch (Exception)
+            {
+                // SendCommand then fails on the closed port, and this port answers Error.
+            }
             while (queueLookup.Count > 0)
             {
                 Command c = queueLookup.Dequeue();

@@ -6,7 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace FiscalWebServer.Tests
 {
-    // Runs under stubs/with-printer.sh: the stand-in printer is the only serial port, its clock an hour behind.
+    // Runs under stubs/with-printer.sh: the stand-in printer on a serial port beside one that cannot be opened, its clock an hour behind.
     public class JobTests : IClassFixture<WebApplicationFactory<Program>>
     {
         private readonly WebApplicationFactory<Program> factory;
