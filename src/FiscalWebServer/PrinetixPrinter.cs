@@ -474,7 +474,7 @@ namespace Prinetix
                     string taxcd = sale[i].GetProperty("taxcd").GetString();
                     decimal price = sale[i].GetProperty("price").GetDecimal();
                     decimal qty = sale[i].GetProperty("qty").GetDecimal();
-                    var pluCmd = name + "\t" + taxcd + price.ToString("0.00") + "*" + qty;
+                    var pluCmd = name + "\t" + taxcd + price.ToString("0.00", CultureInfo.InvariantCulture) + "*" + qty.ToString(CultureInfo.InvariantCulture);
                     total += price * qty;
                     queue.Enqueue(new Command(CommandToByte(0x31, pluCmd)));
                 }
@@ -520,7 +520,7 @@ namespace Prinetix
                 string name = payment[i].GetProperty("name").GetString();
                 string mode = payment[i].GetProperty("mode").GetString();
                 decimal value = payment[i].GetProperty("value").GetDecimal();
-                string pmData = name + "\t" + mode + "+" + value.ToString("0.00");
+                string pmData = name + "\t" + mode + "+" + value.ToString("0.00", CultureInfo.InvariantCulture);
                 byte[] Cmd = CommandToByte(0x35, pmData);
                 queue.Enqueue(new Command(Cmd));
 
@@ -539,7 +539,7 @@ namespace Prinetix
 
             using (StreamWriter outputFile = new StreamWriter(Path.Combine(Directory.GetCurrentDirectory(), "status.dat")))
             {
-                string statusIndicator = $"{unp},{baseResponse.ExecState.State == State.Success},{total:0.00},{action},{actionEnd}";
+                string statusIndicator = $"{unp},{baseResponse.ExecState.State == State.Success},{total.ToString("0.00", CultureInfo.InvariantCulture)},{action},{actionEnd}";
                 outputFile.Write(statusIndicator);
             }
 

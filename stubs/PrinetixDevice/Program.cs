@@ -63,13 +63,13 @@ string Execute(byte cmd, string data, byte[] status)
         case 0x31 when receiptOpen:
             string[] sale = data.Split('\t');
             string[] priceQty = sale[1].Substring(1).Split('*');
-            decimal sum = decimal.Parse(priceQty[0]) * decimal.Parse(priceQty[1]);
+            decimal sum = decimal.Parse(priceQty[0], NumberStyles.Float) * decimal.Parse(priceQty[1], NumberStyles.Float);
             due += sum;
             Print($"{sale[0]} {priceQty[1]} x {priceQty[0]} = {sum:0.00} {sale[1][0]}");
             break;
         case 0x35 when receiptOpen:
             string[] payment = data.Split('\t');
-            paid += decimal.Parse(payment[1].Substring(payment[1].IndexOf('+') + 1));
+            paid += decimal.Parse(payment[1].Substring(payment[1].IndexOf('+') + 1), NumberStyles.Float);
             Print($"PAYMENT {payment[0]} {payment[1]}");
             return paid < due ? $"D{due - paid:0.00}" : $"R{paid - due:0.00}";
         case 0x38 when receiptOpen && paid >= due:
@@ -116,7 +116,16 @@ string Execute(byte cmd, string data, byte[] status)
 byte[] Answer(byte seq, byte cmd, string data)
 {
     byte[] status = { 0x80, 0x80, 0x80, 0x80, 0x80, 0x80 };
-    byte[] text = encoding.GetBytes(Execute(cmd, data, status));
+    string answer = "";
+    try
+    {
+        answer = Execute(cmd, data, status);
+    }
+    catch (FormatException)
+    {
+        status[0] |= 0x21; // syntax error, general error
+    }
+    byte[] text = encoding.GetBytes(answer);
     if (receiptOpen)
         status[2] |= 0x08;
     MemoryStream m = new MemoryStream();

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using FiscalPrinters;
@@ -42,14 +43,14 @@ namespace FiscalWebServer.Tests
 
         private static decimal Sum(JsonElement status, string name)
         {
-            return decimal.Parse(status.GetProperty(name).GetString()!, System.Globalization.CultureInfo.InvariantCulture);
+            return decimal.Parse(status.GetProperty(name).GetString()!, CultureInfo.InvariantCulture);
         }
 
         private Task<JsonElement> Receipt(string action, string actionEnd, string paid, string extra = "")
         {
             return Post(this.client, "/api/receipt", "{\"unp\":\"ABC12345-0001-0000001\",\"action\":\"" + action + "\",\"actionend\":\"" + actionEnd + "\"" + extra
                 + ",\"sale\":[{\"action\":\"plu\",\"name\":\"Bread\",\"taxcd\":\"A\",\"price\":1.50,\"qty\":2},"
-                + "{\"action\":\"plu\",\"name\":\"Milk\",\"taxcd\":\"B\",\"price\":0.75,\"qty\":1},"
+                + "{\"action\":\"plu\",\"name\":\"Milk\",\"taxcd\":\"B\",\"price\":0.50,\"qty\":1.5},"
                 + "{\"action\":\"barcode\",\"type\":\"ean13\",\"data\":\"1234567890128\"},{\"action\":\"fiscal_text\",\"data\":\"Thank you\"}],"
                 + "\"payment\":[{\"name\":\"\",\"mode\":\"P\",\"value\":" + paid + "}]}");
         }
@@ -57,8 +58,17 @@ namespace FiscalWebServer.Tests
         [Fact]
         public async Task FiscalReceiptIsClosedAndRecorded()
         {
-            Assert.Equal("Success", State(await Receipt("fiscal", "close", "5.00")));
-            Assert.Equal("ABC12345-0001-0000001,True,3.75,fiscal,close", (await Status()).GetProperty("LastUNP").GetString());
+            // A server whose culture writes a decimal comma still sends the printer decimal points.
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("bg-BG");
+            try
+            {
+                Assert.Equal("Success", State(await Receipt("fiscal", "close", "5.00")));
+                Assert.Equal("ABC12345-0001-0000001,True,3.75,fiscal,close", (await Status()).GetProperty("LastUNP").GetString());
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
+            }
         }
 
         [Fact]
