@@ -73,8 +73,6 @@ namespace Prinetix
             this.queue = new Queue<Command>();
             queueLookup = new Queue<Command>();
 
-            new CommandExecState();
-
 
             onCommandDone += OnFiscalPrinterStateCommandHandler;
             onCommandTimeout += OnFiscalPrinterStateTimeoutHandler;
@@ -521,8 +519,7 @@ namespace Prinetix
                 string mode = payment[i].GetProperty("mode").GetString();
                 decimal value = payment[i].GetProperty("value").GetDecimal();
                 string pmData = name + "\t" + mode + "+" + value.ToString("0.00", CultureInfo.InvariantCulture);
-                byte[] Cmd = CommandToByte(0x35, pmData);
-                queue.Enqueue(new Command(Cmd));
+                queue.Enqueue(new Command(CommandToByte(0x35, pmData)));
 
             }
 
@@ -577,7 +574,6 @@ namespace Prinetix
                 _fiscalPrinterStatus.ExecState = response.ExecState.State;
             }));
 
-            string serialhex = singleton.GetSerialNumber();
             Int32 iOp = Convert.ToInt32(id);
             iOp = 1000 + iOp;
             String newOp = iOp.ToString();
@@ -683,7 +679,6 @@ namespace Prinetix
                     {
                         queue.Enqueue(new Command(CommandToByte(0x3D, fix), (BaseResponse responseInner) =>
                         {
-                            var a = responseInner.Response.Split(",");
                             this.queue.Enqueue(new Command(CommandToByte(0x3E, ""), (BaseResponse responseInner1) =>
                             {
                                 if (!DateTime.TryParse(responseInner1.Response, MyCultureInfo, DateTimeStyles.NoCurrentDateDefault, out DateTime a))
@@ -746,8 +741,7 @@ namespace Prinetix
         public override object ReportByDate(AutoResetEvent _event, object data)
         {
             JsonElement root = (JsonElement)data;
-            String param = "";
-            param = root.GetProperty("start").GetString();
+            String param = root.GetProperty("start").GetString();
             if (root.TryGetProperty("end", out JsonElement end))
             {
                 param += "," + end.GetString();
