@@ -79,7 +79,7 @@ namespace Prinetix
 
             _serialPort.ReadTimeout = 500;
             _serialPort.WriteTimeout = 500;
-            _serialPort.DataReceived += new SerialDataReceivedEventHandler(ReceivedEvent);
+            _serialPort.DataReceived += ReceivedEvent;
 
         }
 
@@ -814,7 +814,7 @@ namespace Prinetix
 
         public override bool GetFiscalState()
         {
-            return ((this._serialState == serialState.idle));
+            return this._serialState == serialState.idle;
         }
 
     }
