@@ -13,7 +13,7 @@ namespace FiscalPrinters
 
         public abstract FiscalPrinterStatus fiscalPrinterStatus { get; set; }
         public abstract object CreditNoteReceipment(AutoResetEvent _event);
-        public abstract object FiscalReceipment(AutoResetEvent _event, object data, FiscalWebServer.ISingleton singelton);
+        public abstract object FiscalReceipment(AutoResetEvent _event, object data, FiscalWebServer.ISingleton singleton);
         public abstract object Init(AutoResetEvent _event);
         public abstract object TestCase(AutoResetEvent _event);
         public abstract object Status(AutoResetEvent _event, string action, string oper, string id);

@@ -438,10 +438,10 @@ namespace Prinetix
         {
             throw new NotSupportedException();
         }
-        public override object FiscalReceipment(AutoResetEvent _event, object data, FiscalWebServer.ISingleton singelton)
+        public override object FiscalReceipment(AutoResetEvent _event, object data, FiscalWebServer.ISingleton singleton)
         {
             JsonElement root = (JsonElement)data;
-            string opName = singelton.GetFiscalPrinter().fiscalPrinterStatus.OperatorName;
+            string opName = singleton.GetFiscalPrinter().fiscalPrinterStatus.OperatorName;
 
             string unp = root.GetProperty("unp").GetString();
             string action = root.GetProperty("action").GetString();
@@ -681,11 +681,11 @@ namespace Prinetix
                         {
                             this.queue.Enqueue(new Command(CommandToByte(0x3E, ""), (BaseResponse responseInner1) =>
                             {
-                                if (!DateTime.TryParse(responseInner1.Response, MyCultureInfo, DateTimeStyles.NoCurrentDateDefault, out DateTime a))
+                                if (!DateTime.TryParse(responseInner1.Response, MyCultureInfo, DateTimeStyles.NoCurrentDateDefault, out DateTime fiscalTime1))
                                     return;
-                                _fiscalPrinterStatus.LocalFiscalTime = a.ToString(formatDateString);
+                                _fiscalPrinterStatus.LocalFiscalTime = fiscalTime1.ToString(formatDateString);
 
-                                double timeFiscalNetwork1 = Math.Abs((d - a).TotalSeconds);
+                                double timeFiscalNetwork1 = Math.Abs((d - fiscalTime1).TotalSeconds);
                                 double timeFiscalSystem1 = Math.Abs((d - systemTime).TotalSeconds);
                                 _fiscalPrinterStatus.TimeError = (timeFiscalNetwork1 > 60) || (timeFiscalSystem1 > 60);
                                 if (_fiscalPrinterStatus.TimeError)
