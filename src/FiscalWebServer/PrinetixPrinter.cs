@@ -625,7 +625,7 @@ namespace Prinetix
                 _fiscalPrinterStatus.StatusText = response.ExecState.getStatusText();
             }));
 
-            queue.Enqueue(new Command(CommandToByte(99, ""), (BaseResponse response) =>
+            queue.Enqueue(new Command(CommandToByte(0x63, ""), (BaseResponse response) =>
             {
                 string[] a = response.Response.Split(",");
                 _fiscalPrinterStatus.TaxRegistrationNumber = a[0];
